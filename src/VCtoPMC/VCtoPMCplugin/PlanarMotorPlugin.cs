@@ -6,7 +6,6 @@ using System.Threading;
 using System.Windows;
 using Caliburn.Micro;
 using VisualComponents.Create3D;
-using VisualComponents.Create3D.Collaboration;
 using VisualComponents.UX.Shared;
 
 namespace VCtoPMCplugin
