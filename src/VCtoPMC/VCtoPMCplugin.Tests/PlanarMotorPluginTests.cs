@@ -9,7 +9,7 @@ using Xunit;
 namespace VCtoPMCplugin.Tests
 {
     /// <summary>
-    /// Jobs 1 and 3 to 7: connecting to the PMC stand-in, mirroring its XBots, and every end of a connection
+    /// Connecting to the PMC stand-in, mirroring its XBots, and every end of a connection
     /// </summary>
     public class PlanarMotorPluginTests : HostTest
     {

@@ -7,7 +7,7 @@ using Xunit;
 namespace VCtoPMCplugin.Tests
 {
     /// <summary>
-    /// Job 2: SetConfig_command loads a PMC configuration into the layout
+    /// SetConfig_command loads a PMC configuration into the layout
     /// </summary>
     public class SetConfigTests : HostTest
     {
