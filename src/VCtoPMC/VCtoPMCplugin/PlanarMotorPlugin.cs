@@ -115,7 +115,7 @@ namespace VCtoPMCplugin
                 PMC.GetProperty("Connect to PMC").Name = "Disconnect from PMC";
                 currentIP = ipaddr;
                 currentPMC = PMCName;
-                TCP_thread = new Thread(new ThreadStart(SendAndReceive));
+                TCP_thread = new Thread(SendAndReceive);
                 TCP_thread.Start();
             }
             else
@@ -186,7 +186,7 @@ namespace VCtoPMCplugin
                                 mover.GetProperty("RZ").Value = MathHelper.ToDegrees(MoverInfoInMoverIdOrder[index].RzPos);
                                 if (mover.GetProperty("PartType") != null)
                                 {
-                                    mover.GetProperty("PartType").Value = (int)MoverInfoInMoverIdOrder[index].partType;
+                                    mover.GetProperty("PartType").Value = MoverInfoInMoverIdOrder[index].partType;
                                 }
                             }
                             catch (InvalidWrapperException)

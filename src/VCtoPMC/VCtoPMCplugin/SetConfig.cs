@@ -160,8 +160,7 @@ namespace VCtoPMCplugin
             {
                 if (flwType[i] == FlwId) // if flyway clone needed and it exists, clone
                 {
-                    var flwNew = (ISimComponent)flwClone.Clone(CloningMode.CloneStandalone);
-                    flwClone = flwNew;
+                    flwClone = flwClone.Clone(CloningMode.CloneStandalone);
                 }
                 else
                 {
@@ -181,7 +180,7 @@ namespace VCtoPMCplugin
                             ms.AddError("Could not locate the Flyway file. Loading aborted.");
                             return;
                         }
-                        ms.AddWarning("Flyway type for FlywayID " + (i+1).ToString() + " not available. Flyway skipped.");
+                        ms.AddWarning("Flyway type for FlywayID " + (i + 1) + " not available. Flyway skipped.");
                         flwNotFound++;
                         continue;
                     }
@@ -230,8 +229,7 @@ namespace VCtoPMCplugin
             {
                 if (mover_type[i] == XbId)
                 {
-                    var xbNew = (ISimComponent)XbClone.Clone(CloningMode.CloneAsFullInstance);
-                    XbClone = xbNew;
+                    XbClone = XbClone.Clone(CloningMode.CloneAsFullInstance);
                 }
                 else
                 {
@@ -246,7 +244,7 @@ namespace VCtoPMCplugin
                             ms.AddError("Could not locate the XBot file. Loading Aborted.");
                             return;
                         }
-                        ms.AddWarning("XBot type for XBotID " + (i + 1).ToString() + " not available. XBot skipped.");
+                        ms.AddWarning("XBot type for XBotID " + (i + 1) + " not available. XBot skipped.");
                         XbNotFound++;
                         continue;
                     }
@@ -256,7 +254,7 @@ namespace VCtoPMCplugin
 
                 if ((mover_type[i] != 0) && (XBots[mover_type[i]] == stdXBot))
                 {
-                    ms.AddWarning("XBot type for XBotID " + (i + 1).ToString() + " not recognized. Default XBot loaded.");
+                    ms.AddWarning("XBot type for XBotID " + (i + 1) + " not recognized. Default XBot loaded.");
                 }
                 
                 var Xpos = new Matrix();
@@ -277,7 +275,7 @@ namespace VCtoPMCplugin
 
             app.Simulation.SaveState();
 
-            ms.AddInfo("Loaded " + (flwCount - flwNotFound).ToString() + " Flyways and " + (max_mover - XbNotFound).ToString() + " XBots.");
+            ms.AddInfo("Loaded " + (flwCount - flwNotFound) + " Flyways and " + (max_mover - XbNotFound) + " XBots.");
 
         } // End of main execut
     } // End of class definition
