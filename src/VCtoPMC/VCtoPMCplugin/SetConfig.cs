@@ -130,11 +130,11 @@ namespace VCtoPMCplugin
             }
             var app = IoC.Get<IApplication>();
             var sim = app.WorldManager;
-            var nonAppComps = new List<ISimComponent>();
-            nonAppComps.AddRange(sim.ActiveWorld.Components.Where(c => c.GetProperty("XBotID") != null));
-            nonAppComps.AddRange(sim.ActiveWorld.Components.Where(c => c.GetProperty("FlywayID") != null));
+            var oldComponents = new List<ISimComponent>();
+            oldComponents.AddRange(sim.ActiveWorld.Components.Where(c => c.GetProperty("XBotID") != null));
+            oldComponents.AddRange(sim.ActiveWorld.Components.Where(c => c.GetProperty("FlywayID") != null));
 
-            foreach (ISimComponent component in nonAppComps)    // Delete all old XBot and Flyway components
+            foreach (ISimComponent component in oldComponents)    // Delete all old XBot and Flyway components
             {
                 sim.ActiveWorld.DeleteComponent(component);
             }
@@ -154,11 +154,11 @@ namespace VCtoPMCplugin
                 Aflw = "S3-A FLYWAY.vcmx";
             }
             int flwNotFound = 0;
-            int FlwId = -1;
+            int flwCloneType = -1;
             ISimComponent flwClone = null;
             for (int i = 0; i < flwCount; i++)
             {
-                if (flwType[i] == FlwId) // if flyway clone needed and it exists, clone
+                if (flwType[i] == flwCloneType) // if flyway clone needed and it exists, clone
                 {
                     flwClone = flwClone.Clone(CloningMode.CloneStandalone);
                 }
@@ -185,7 +185,7 @@ namespace VCtoPMCplugin
                         continue;
                     }
                     flwClone = flwComponents[0];
-                    FlwId = flwType[i];
+                    flwCloneType = flwType[i];
                 }
 
                 var trans = flwClone.TransformationInWorld;
@@ -223,11 +223,11 @@ namespace VCtoPMCplugin
                 defHeight = 66.69;
             }
             int XbNotFound = 0;
-            int XbId = -1;
+            int XbCloneType = -1;
             ISimComponent XbClone = flwClone;
             for (int i = 0; i < max_mover; i++)
             {
-                if (mover_type[i] == XbId)
+                if (mover_type[i] == XbCloneType)
                 {
                     XbClone = XbClone.Clone(CloningMode.CloneAsFullInstance);
                 }
@@ -249,7 +249,7 @@ namespace VCtoPMCplugin
                         continue;
                     }
                     XbClone = xbComponents[0];
-                    XbId = mover_type[i];
+                    XbCloneType = mover_type[i];
                 }
 
                 if ((mover_type[i] != 0) && (XBots[mover_type[i]] == stdXBot))
